@@ -207,7 +207,7 @@ namespace Example
         {
             if (!g.activeSelf) return "";
             if (g.GetComponent<Button>() is Button b)
-                return b.interactable ? $"[{Plain(LabelOf(b))}]" : $"({Plain(LabelOf(b))})";
+                return (b.interactable ? $"[{Plain(LabelOf(b))}]" : $"({Plain(LabelOf(b))})") + Mark(b.colors.normalColor);
             if (g.GetComponent<Toggle>() is Toggle t) return $"<{Plain(LabelOf(t))}>{(t.isOn ? "*" : "")}";
             if (g.GetComponent<TMP_InputField>() is TMP_InputField f)
                 return "{" + (f.text.Length > 0 ? f.text : (f.placeholder as TMP_Text)?.text) + "}";
@@ -221,6 +221,9 @@ namespace Example
             }
             return string.Join("  ", parts);
         }
+
+        /// <summary>A button coloured as chosen (blue) gets *, one coloured as a warning (red) gets !.</summary>
+        private static string Mark(Color c) => c.b > 0.6f ? "*" : c.r > 0.6f && c.g < 0.4f ? "!" : "";
 
         /// <summary>Text without its rich-text tags.</summary>
         private static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "").Trim();

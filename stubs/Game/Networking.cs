@@ -106,6 +106,7 @@ namespace Il2CppScheduleOne.Networking
                 return;
             }
             _lobbySteamID = new CSteamID(result.m_ulSteamIDLobby);
+            _hostId = SteamMatchmaking.GetLobbyOwner(_lobbySteamID).m_SteamID;
             IsInLobby = true;
             UpdateLobbyMembers();
             Lobby.Changed();
@@ -117,7 +118,8 @@ namespace Il2CppScheduleOne.Networking
             UpdateLobbyMembers();
             Lobby.Changed();
             bool left = (result.m_rgfChatMemberStateChange & (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered) == 0;
-            if (left && !IsHost && SteamMatchmaking.GetLobbyOwner(_lobbySteamID).m_SteamID != _hostId) Singleton<LoadManager>.Instance?.HostLeft();
+            if (left && result.m_ulSteamIDUserChanged == _hostId && _hostId != SteamUser.GetSteamID().m_SteamID)
+                Singleton<LoadManager>.Instance?.HostLeft();
         }
 
         /// <summary>The host's "ready" tells a client the game is up and it can connect.</summary>
@@ -127,12 +129,12 @@ namespace Il2CppScheduleOne.Networking
             int n = SteamMatchmaking.GetLobbyChatEntry(_lobbySteamID, (int)result.m_iChatID, out CSteamID sender, buf, buf.Length, out EChatEntryType _);
             string text = Encoding.UTF8.GetString(buf.Take(n).ToArray()).TrimEnd('\0');
             if (text == "ready" && !IsHost && sender.m_SteamID == SteamMatchmaking.GetLobbyOwner(_lobbySteamID).m_SteamID)
-            {
-                _hostId = sender.m_SteamID;
                 Singleton<LoadManager>.Instance?.LoadAsClient(Steam.NameOf(sender.m_SteamID));
-            }
         }
 
+        /// <summary>
+        /// Who owned the lobby when this machine entered it.
+        /// </summary>
         private ulong _hostId;
 
         public void UpdateLobbyMembers()
