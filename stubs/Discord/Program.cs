@@ -1,6 +1,7 @@
 // Stand-in for the Discord desktop client (its local RPC socket), used to run and test the mod's Discord rich presence without Discord.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace DiscordStandIn;
@@ -20,10 +21,10 @@ public static class Program
         Console.Out.WriteLine("[discord] listening on " + path);
         Console.Out.Flush();
 
-        // Run until standard input ends or Ctrl+C.
+        // Run until Ctrl+C or kill.
         var done = new ManualResetEventSlim();
-        Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
-        new Thread(() => { while (Console.In.Read() >= 0) { } done.Set(); }) { IsBackground = true }.Start();
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; done.Set(); });
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; done.Set(); });
         done.Wait();
         server.Stop();
         return 0;
