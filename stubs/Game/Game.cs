@@ -202,6 +202,7 @@ namespace StandIns
             Engine.LoadScene(1, "Main", BuildMain);
             var local = NewPlayer(Steam.LocalId, host ? Server.ConnectLocal(Steam.LocalId) : null, true);
             if (!host) return;
+            _auth.OnSteamAuthBroadcast(local.Connection, SteamSessionAuthTicket.Of(Steam.LocalId, Steam.LocalId));
             Singleton<PlayerManager>.Instance.LoadPlayer(local);
             Singleton<SaveManager>.Instance.Loaded();
             Console.WriteLine($"[game] {Singleton<LoadManager>.Instance.ActiveSaveInfo.OrganisationName} loaded; you are the host");

@@ -166,7 +166,7 @@ namespace Il2CppScheduleOne.Networking
                 SendAuthenticationResponse(conn, false);
                 return;
             }
-            if (!PlatformFriends.IsLocalPlayerFriendsWith(auth.SteamId))
+            if (!conn.IsLocalClient && !PlatformFriends.IsLocalPlayerFriendsWith(auth.SteamId))
             {
                 Console.WriteLine($"[game] {Steam.NameOf(auth.SteamId)} isn't your Steam friend; refused");
                 SendAuthenticationResponse(conn, false);
