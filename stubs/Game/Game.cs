@@ -127,7 +127,8 @@ namespace StandIns
             _pings[id] = ping;
             var lobby = Steam.Current();
             if (lobby == null || lobby.Owner != Steam.LocalId) { Console.WriteLine("[game] there is no lobby of yours to join"); return; }
-            if (Steam.Join(lobby, id) && Singleton<LoadManager>.Instance.IsGameLoaded) Connect(id);
+            // The connection follows Steam's news of the join, as it does over the network.
+            if (Steam.Join(lobby, id) && Singleton<LoadManager>.Instance.IsGameLoaded) Steam.Queue(() => Connect(id));
         }
 
         private static void Connect(ulong id)

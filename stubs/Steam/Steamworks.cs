@@ -334,7 +334,7 @@ namespace StandIns
             foreach (var a in now) a();
         }
 
-        private static void Queue(Action a) => _queued.Add(a);
+        internal static void Queue(Action a) => _queued.Add(a);
 
         public static string NameOf(ulong id) => Users.TryGetValue(id, out var u) ? u.Name : id.ToString();
 

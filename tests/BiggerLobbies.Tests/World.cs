@@ -84,7 +84,7 @@ namespace BiggerLobbies.Tests
         }
 
         /// <summary>Hosts the save and waits for the game to load.</summary>
-        public string HostGame() => Run("host", "wait 1.5");
+        public string HostGame() => Run("host", "wait 2");
 
         /// <summary>One of the mod's settings, as if edited in the preferences file; the mod reads
         /// most of them live.</summary>
