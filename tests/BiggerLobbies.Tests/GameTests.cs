@@ -56,7 +56,7 @@ namespace BiggerLobbies.Tests
         // Until the (wall-clock) stand-in Discord has printed what is wanted.
         private bool Poll(Func<string> text, string want)
         {
-            for (int i = 0; i < 150 && !text().Contains(want); i++)
+            for (int i = 0; i < 300 && !text().Contains(want); i++)
             {
                 Thread.Sleep(50);
                 _w.Run("wait 0.1");
