@@ -53,10 +53,12 @@ namespace BiggerLobbies.Tests
             World.Pref("DebugFakePlayers", 2);
             try
             {
-                _w.Run("click Host settings", "click Lobby", "slide Lobby size 110", "click ×", "click Invite", "wait 0.1");
+                // The new size redraws the open lobby screen at once.
+                _w.Run("click Host settings", "click Lobby", "slide Lobby size 110", "click ×");
+                Assert.Contains("[Invite] (beside the table)", _w.Run("show"));
+                _w.Run("click Invite", "wait 0.1");
                 for (int i = 0; i < 98; i++) _w.Run($"join {Id + 1000 + (ulong)i} P{i}");
                 string show = _w.Run("show");
-                Assert.Contains("[Invite] (beside the table)", show);
                 var rows = Regex.Matches(show, @"(?m)^\[show\] \|.*\|$").Select(m => m.Value).ToList();
                 // Host + 98 players + 2 placeholders: the 101st pad is hidden.
                 Assert.Equal(5, rows.Count);
