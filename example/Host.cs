@@ -202,7 +202,7 @@ namespace Example
         }
 
         /// <summary>What one row shows: texts, [buttons], (greyed buttons), tabs with * when chosen,
-        /// {input boxes} and sliders with their values.</summary>
+        /// {input boxes}, sliders with their values and (pic) for a picture such as an avatar.</summary>
         private static string Fragments(GameObject g)
         {
             if (!g.activeSelf) return "";
@@ -212,6 +212,7 @@ namespace Example
             if (g.GetComponent<TMP_InputField>() is TMP_InputField f)
                 return "{" + (f.text.Length > 0 ? f.text : (f.placeholder as TMP_Text)?.text) + "}";
             var parts = new List<string>();
+            if (g.GetComponent<RawImage>()?.texture != null) parts.Add("(pic)");
             if (g.GetComponent<Slider>() is Slider s) parts.Add($"<slider {s.value.ToString(CultureInfo.InvariantCulture)}>");
             if (g.GetComponent<TMP_Text>() is TMP_Text txt && Plain(txt.text).Length > 0) parts.Add(Plain(txt.text));
             for (int i = 0; i < g.transform.childCount; i++)

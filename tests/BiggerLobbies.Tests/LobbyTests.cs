@@ -164,7 +164,7 @@ namespace BiggerLobbies.Tests
             World.Pref("DebugFakePlayers", 3);
             try
             {
-                var rows = Regex.Matches(_w.Run("wait 1.1", "show"), @"(?m)^\[show\]   (.+?)  \d+ ms  \[Kick\]  \[Ban\]$");
+                var rows = Regex.Matches(_w.Run("wait 1.1", "show"), @"(?m)^\[show\]   (?:\(pic\)  )?(.+?)  \d+ ms  \[Kick\]  \[Ban\]$");
                 Assert.Equal(4, rows.Count);
                 // Named after friends, with a number when there are more rows than friends.
                 var friends = Steam.Users.Values.Where(u => u.Friend).Select(u => u.Name).ToList();
@@ -182,6 +182,8 @@ namespace BiggerLobbies.Tests
             string show = _w.Run("click Host settings", "click Access", "click Add friends", "show");
             var order = Regex.Matches(show, @"Pkq\w+").Select(m => m.Value);
             Assert.Equal(new[] { "PkqMay", "PkqBea", "PkqAbe", "PkqZed" }, order);
+            // Avatars arrive once Steam has the users' information.
+            Assert.Contains("(pic)  PkqMay", _w.Run("wait 0.6", "show"));
 
             show = _w.Run("type Search friends pkq", "show");
             Assert.Matches(@"4 of \d+ friends match", show);
