@@ -28,10 +28,11 @@ namespace BiggerLobbies.Tests
         private readonly TextWriter _out;
         private readonly DiscordServer _discord;
         private readonly Host _host;
+        private readonly string _dir;
 
         public World()
         {
-            string dir = Directory.CreateTempSubdirectory("biggerlobbies-tests").FullName;
+            string dir = _dir = Directory.CreateTempSubdirectory("biggerlobbies-tests").FullName;
             Directory.SetCurrentDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", dir);
             _out = TextWriter.Synchronized(new StringWriter(_log));
@@ -102,6 +103,7 @@ namespace BiggerLobbies.Tests
         {
             _discord.Stop();
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
         /// <summary>Starts the example itself in a folder of its own, with this preferences file,
@@ -124,7 +126,9 @@ namespace BiggerLobbies.Tests
             string output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(60000));
             Assert.Equal(0, p.ExitCode);
-            return (output, File.ReadAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg")));
+            string left = File.ReadAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg"));
+            Directory.Delete(dir, true);
+            return (output, left);
         }
     }
 
