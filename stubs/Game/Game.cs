@@ -83,7 +83,7 @@ namespace StandIns
                 File.WriteAllText(game, new JsonObject { ["GameVersion"] = Application.version, ["OrganisationName"] = "Hilltop Growers" }.ToJsonString());
             }
             string org = (string)JsonNode.Parse(File.ReadAllText(game))["OrganisationName"];
-            Singleton<LoadManager>.Instance.StartGame(new SaveInfo(dir, slot, org), true, true);
+            Singleton<LoadManager>.Instance.StartGame(new SaveInfo(dir, org), true, true);
         }
 
         public static void Menu()
@@ -346,9 +346,8 @@ namespace StandIns
                 t.AddComponent<Image>();
                 Label(t.transform, "Label", tab);
                 Node("Selected Frame", t.transform);
-                var page = Node(tab, content.transform);
-                page.SetActive(tab == "Display");
-                return new SettingsScreen.SettingsCategory { Toggle = t.AddComponent<Toggle>(), Panel = page };
+                Node(tab, content.transform).SetActive(tab == "Display");
+                return new SettingsScreen.SettingsCategory { Toggle = t.AddComponent<Toggle>() };
             }).ToArray();
             screen.Categories = new Il2CppReferenceArray<SettingsScreen.SettingsCategory>(categories);
 

@@ -50,7 +50,6 @@ namespace Il2CppScheduleOne.UI.MainMenu
         public class SettingsCategory
         {
             public Toggle Toggle;
-            public GameObject Panel;
         }
 
         public Il2CppReferenceArray<SettingsCategory> Categories { get; set; }

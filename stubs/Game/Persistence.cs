@@ -20,15 +20,13 @@ namespace Il2CppScheduleOne.Persistence
 {
     public class SaveInfo
     {
-        public SaveInfo(string savePath, int saveSlotNumber, string organisationName)
+        public SaveInfo(string savePath, string organisationName)
         {
             SavePath = savePath;
-            SaveSlotNumber = saveSlotNumber;
             OrganisationName = organisationName;
         }
 
         public string SavePath { get; }
-        public int SaveSlotNumber { get; }
         public string OrganisationName { get; }
     }
 

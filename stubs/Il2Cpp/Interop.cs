@@ -111,7 +111,6 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
 
         object ICopyable.CopyWith(Func<object, object> remap)

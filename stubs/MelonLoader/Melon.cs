@@ -16,33 +16,25 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
             Version = version;
             Author = author;
-            DownloadLink = downloadLink;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
+    /// <summary>Which game a mod is for; the stand-in loader runs it on the stand-in game either way.</summary>
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     public abstract class MelonBase
@@ -145,6 +137,9 @@ namespace StandIns
     /// <summary>The loader's part: load a mod, then hand it scene loads, frames and the quit.</summary>
     public static class Loader
     {
+        /// <summary>Coroutines run after every mod's OnUpdate.</summary>
+        static Loader() => Engine.Updated += MelonCoroutines.Process;
+
         public static MelonMod Load(Assembly assembly)
         {
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
@@ -158,7 +153,6 @@ namespace StandIns
             mod.OnInitializeMelon();
             Engine.SceneLoaded += mod.OnSceneWasLoaded;
             Engine.Updated += mod.OnUpdate;
-            if (MelonTypeBase<MelonMod>.RegisteredMelons.Count == 1) Engine.Updated += MelonCoroutines.Process;
             return mod;
         }
 

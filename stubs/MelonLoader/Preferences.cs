@@ -11,11 +11,8 @@ using Tomlet.Models;
 
 namespace MelonLoader.Preferences
 {
-    public abstract class ValueValidator
-    {
-        public abstract bool IsValid(object value);
-        public abstract object EnsureValid(object value);
-    }
+    /// <summary>Checks an entry's values; the mod passes none.</summary>
+    public abstract class ValueValidator { }
 }
 
 namespace MelonLoader
@@ -45,7 +42,7 @@ namespace MelonLoader
             foreach (var cat in _categories)
             {
                 var table = new TomlTable();
-                foreach (var e in cat.Entries.Where(e => !(e.DontSaveDefault && e.IsDefault)))
+                foreach (var e in cat.Entries)
                 {
                     TomlValue v = e.ToToml();
                     if (!string.IsNullOrEmpty(e.Description)) v.Comments.PrecedingComment = e.Description;
@@ -86,18 +83,8 @@ namespace MelonLoader
             Preferences.ValueValidator validator = null, string oldIdentifier = null)
         {
             if (Entries.FirstOrDefault(e => e.Identifier == identifier) is MelonPreferences_Entry<T> existing) return existing;
-            var entry = new MelonPreferences_Entry<T>
-            {
-                Identifier = identifier,
-                DisplayName = display_name ?? identifier,
-                Description = description,
-                IsHidden = is_hidden,
-                DontSaveDefault = dont_save_default,
-                DefaultValue = default_value,
-                Value = default_value,
-            };
-            TomlValue stored = MelonPreferences.Stored(Identifier, identifier)
-                ?? (oldIdentifier != null ? MelonPreferences.Stored(Identifier, oldIdentifier) : null);
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
+            TomlValue stored = MelonPreferences.Stored(Identifier, identifier);
             if (stored != null)
             {
                 try { entry.Value = TomletMain.To<T>(stored); }
@@ -106,7 +93,6 @@ namespace MelonLoader
                     Console.WriteLine($"[MelonLoader] [WARNING] {Identifier}.{identifier} = {stored.SerializedValue} isn't a {typeof(T).Name}; using the default");
                 }
             }
-            if (validator != null && !validator.IsValid(entry.Value)) entry.Value = (T)validator.EnsureValid(entry.Value);
             Entries.Add(entry);
             return entry;
         }
@@ -115,19 +101,13 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
         public string Description { get; internal set; }
-        public bool IsHidden { get; internal set; }
-        public bool DontSaveDefault { get; internal set; }
-        internal abstract bool IsDefault { get; }
         internal abstract TomlValue ToToml();
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
-        internal override bool IsDefault => EqualityComparer<T>.Default.Equals(Value, DefaultValue);
         internal override TomlValue ToToml() => TomletMain.ValueFrom(Value);
     }
 }

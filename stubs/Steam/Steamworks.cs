@@ -18,7 +18,6 @@ namespace Il2CppSteamworks
         public bool Equals(CSteamID o) => m_SteamID == o.m_SteamID;
         public override bool Equals(object o) => o is CSteamID c && Equals(c);
         public override int GetHashCode() => m_SteamID.GetHashCode();
-        public override string ToString() => m_SteamID.ToString();
     }
 
     public struct HSteamNetConnection : IEquatable<HSteamNetConnection>
@@ -39,13 +38,7 @@ namespace Il2CppSteamworks
         public AppId_t AppID() => new AppId_t { m_AppId = (uint)(m_GameID & 0xFFFFFF) };
     }
 
-    public struct FriendGameInfo_t
-    {
-        public CGameID m_gameID;
-        public uint m_unGameIP;
-        public ushort m_usGamePort, m_usQueryPort;
-        public CSteamID m_steamIDLobby;
-    }
+    public struct FriendGameInfo_t { public CGameID m_gameID; }
 
     public struct SteamAPICall_t { public ulong m_SteamAPICall; }
 
@@ -54,14 +47,12 @@ namespace Il2CppSteamworks
     public struct LobbyEnter_t
     {
         public ulong m_ulSteamIDLobby;
-        public uint m_rgfChatPermissions;
-        public bool m_bLocked;
         public uint m_EChatRoomEnterResponse;
     }
 
     public struct LobbyChatUpdate_t
     {
-        public ulong m_ulSteamIDLobby, m_ulSteamIDUserChanged, m_ulSteamIDMakingChange;
+        public ulong m_ulSteamIDLobby, m_ulSteamIDUserChanged;
         public uint m_rgfChatMemberStateChange;
     }
 
@@ -74,18 +65,13 @@ namespace Il2CppSteamworks
 
     public struct SteamNetConnectionRealTimeStatus_t
     {
-        public int m_eState, m_nPing;
-        public float m_flConnectionQualityLocal, m_flConnectionQualityRemote;
+        public int m_nPing;
         public Il2CppStructArray<uint> reserved;
     }
 
-    public struct SteamNetConnectionRealTimeLaneStatus_t
-    {
-        public int m_cbPendingUnreliable, m_cbPendingReliable;
-        public Il2CppStructArray<uint> reserved;
-    }
+    public struct SteamNetConnectionRealTimeLaneStatus_t { public Il2CppStructArray<uint> reserved; }
 
-    public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2, k_EResultNoConnection = 3, k_EResultTimeout = 16, k_EResultLimitExceeded = 25 }
+    public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2, k_EResultNoConnection = 3 }
     public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
     public enum EChatMemberStateChange { k_EChatMemberStateChangeEntered = 1, k_EChatMemberStateChangeLeft = 2, k_EChatMemberStateChangeDisconnected = 4, k_EChatMemberStateChangeKicked = 8, k_EChatMemberStateChangeBanned = 16 }
     public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2, k_EChatRoomEnterResponseNotAllowed = 3, k_EChatRoomEnterResponseFull = 4, k_EChatRoomEnterResponseError = 5 }
@@ -166,9 +152,6 @@ namespace Il2CppSteamworks
             l.Data[pchKey] = pchValue;
             return true;
         }
-
-        public static string GetLobbyData(CSteamID steamIDLobby, string pchKey) =>
-            Steam.Find(steamIDLobby)?.Data.GetValueOrDefault(pchKey) ?? "";
 
         public static bool SendLobbyChatMsg(CSteamID steamIDLobby, Il2CppStructArray<byte> pvMsgBody, int cubMsgBody)
         {
@@ -443,7 +426,7 @@ namespace StandIns
             if (!l.Members.Contains(LocalId)) return;
             Queue(() => LobbyChatUpdated?.Invoke(new LobbyChatUpdate_t
             {
-                m_ulSteamIDLobby = l.Id, m_ulSteamIDUserChanged = who, m_ulSteamIDMakingChange = who,
+                m_ulSteamIDLobby = l.Id, m_ulSteamIDUserChanged = who,
                 m_rgfChatMemberStateChange = (uint)change,
             }));
         }

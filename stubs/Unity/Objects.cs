@@ -32,7 +32,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object u ? this == u : o is null && _destroyed;
         public override int GetHashCode() => _id;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
@@ -223,13 +222,12 @@ namespace UnityEngine
         internal Transform _parent;
         internal List<Transform> _children = new List<Transform>();
         private Vector3 _position;
-        private Quaternion _rotation = Quaternion.identity;
+        private Quaternion _rotation;
 
         public Transform parent => _parent;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public Vector3 position { get => _position; set => _position = value; }
-        public Quaternion rotation { get => _rotation; set => _rotation = value; }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

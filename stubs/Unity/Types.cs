@@ -25,14 +25,12 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Quaternion identity => new Quaternion(0, 0, 0, 1);
 
         /// <summary>The rotation that turns the z axis to face forward, here about the up axis only.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -58,13 +56,10 @@ namespace UnityEngine
         public float height { get; set; }
     }
 
+    /// <summary>Padding for a layout group; no layout is computed here, so it is only kept.</summary>
     public class RectOffset
     {
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
+        public RectOffset(int left, int right, int top, int bottom) { }
     }
 
     public struct Mathf
@@ -101,7 +96,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => Engine.Now;
         public static float time => Engine.Now;
         public static float unscaledTime => Engine.Now;
-        public static float deltaTime => Engine.DeltaTime;
         public static float unscaledDeltaTime => Engine.DeltaTime;
     }
 
@@ -133,11 +127,7 @@ namespace UnityEngine
         public Sprite(string name) => this.name = name;
     }
 
-    public class Texture : Asset
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Asset { }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
 
@@ -145,11 +135,7 @@ namespace UnityEngine
     {
         private byte[] _data = Array.Empty<byte>();
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
         public void LoadRawTextureData(Il2CppStructArray<byte> data) => _data = data.ToArray();
         public void Apply() { }

@@ -36,7 +36,6 @@ namespace UnityEngine.EventSystems
         public class Entry
         {
             public EventTriggerType eventID;
-            public UnityEvent callback = new UnityEvent();
         }
 
         public Il2CppSystem.Collections.Generic.List<Entry> triggers { get; set; } = new Il2CppSystem.Collections.Generic.List<Entry>();
@@ -229,7 +228,6 @@ namespace Il2CppTMPro
         public Color selectionColor { get; set; }
         public int characterLimit { get; set; }
         public bool richText { get; set; } = true;
-        public bool isFocused { get; private set; }
 
         /// <summary>Setting the text shows it in the text component and tells the listeners.</summary>
         public string text
@@ -246,6 +244,7 @@ namespace Il2CppTMPro
             }
         }
 
-        public void ActivateInputField() => isFocused = true;
+        /// <summary>Keyboard focus: typing reaches the box through the host anyway.</summary>
+        public void ActivateInputField() { }
     }
 }
