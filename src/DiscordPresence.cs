@@ -15,7 +15,7 @@ namespace BiggerLobbies.Integrations
     public static class DiscordPresence
     {
         /// <summary>The mod's Discord application, whose name Discord shows above the presence.</summary>
-        private const string ApplicationId = "1317500261174607872";
+        private const string ApplicationId = "0000000000000000000";
 
         private static MelonPreferences_Entry<bool> _enabled;
         private static MelonPreferences_Entry<bool> _players;

@@ -149,7 +149,7 @@ namespace StandIns
         public static void Leave(ulong id)
         {
             var conn = Server.ConnectionOf(id);
-            if (conn != null) Server.Transport_OnRemoteConnectionState(new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId, 0));
+            if (conn != null) Server.Transport_OnRemoteConnectionState(new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId));
             var lobby = Steam.Lobbies.Values.FirstOrDefault(l => l.Members.Contains(id));
             if (lobby != null) Steam.Leave(lobby.Id, id);
         }

@@ -5,15 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 
-namespace Il2CppInterop.Runtime
-{
-    /// <summary>What the real IL2CPP class lookup does is not needed here; only the namespace is used.</summary>
-    public static class Il2CppType
-    {
-        public static Type Of<T>() => typeof(T);
-    }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase

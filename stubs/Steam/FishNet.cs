@@ -43,7 +43,7 @@ namespace Il2CppFishNet.Connection
             IsActive = false;
             Console.WriteLine($"[fishnet] connection {ClientId} disconnected");
             _manager?.Transport_OnRemoteConnectionState(
-                new Transporting.RemoteConnectionStateArgs(Transporting.RemoteConnectionState.Stopped, ClientId, 0));
+                new Transporting.RemoteConnectionStateArgs(Transporting.RemoteConnectionState.Stopped, ClientId));
         }
     }
 }
@@ -56,13 +56,11 @@ namespace Il2CppFishNet.Transporting
     {
         public RemoteConnectionState ConnectionState;
         public int ConnectionId;
-        public int TransportIndex;
 
-        public RemoteConnectionStateArgs(RemoteConnectionState connectionState, int connectionId, int transportIndex)
+        public RemoteConnectionStateArgs(RemoteConnectionState connectionState, int connectionId)
         {
             ConnectionState = connectionState;
             ConnectionId = connectionId;
-            TransportIndex = transportIndex;
         }
     }
 

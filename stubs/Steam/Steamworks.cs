@@ -59,7 +59,6 @@ namespace Il2CppSteamworks
     public struct LobbyChatMsg_t
     {
         public ulong m_ulSteamIDLobby, m_ulSteamIDUser;
-        public byte m_eChatEntryType;
         public uint m_iChatID;
     }
 
@@ -441,7 +440,7 @@ namespace StandIns
             if (l.Members.Contains(LocalId))
                 Queue(() => LobbyChatMessage?.Invoke(new LobbyChatMsg_t
                 {
-                    m_ulSteamIDLobby = l.Id, m_ulSteamIDUser = sender, m_eChatEntryType = 1, m_iChatID = (uint)chatId,
+                    m_ulSteamIDLobby = l.Id, m_ulSteamIDUser = sender, m_iChatID = (uint)chatId,
                 }));
         }
 

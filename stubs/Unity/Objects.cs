@@ -222,7 +222,6 @@ namespace UnityEngine
         internal Transform _parent;
         internal List<Transform> _children = new List<Transform>();
         private Vector3 _position;
-        private Quaternion _rotation;
 
         public Transform parent => _parent;
         public int childCount => _children.Count;
@@ -232,7 +231,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             _position = position;
-            _rotation = rotation;
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -273,7 +271,6 @@ namespace UnityEngine
         internal void HandOver(Transform to)
         {
             to._position = _position;
-            to._rotation = _rotation;
             to._children = _children;
             foreach (var c in _children) c._parent = to;
             to._parent = _parent;

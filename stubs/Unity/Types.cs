@@ -133,11 +133,9 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private byte[] _data = Array.Empty<byte>();
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
-        public void LoadRawTextureData(Il2CppStructArray<byte> data) => _data = data.ToArray();
+        public void LoadRawTextureData(Il2CppStructArray<byte> data) { }
         public void Apply() { }
     }
 

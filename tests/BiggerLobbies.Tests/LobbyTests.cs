@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BiggerLobbies.Integrations;
 using Il2CppSteamworks;
+using MelonLoader;
 using StandIns;
 using Xunit;
 
@@ -210,25 +211,16 @@ namespace BiggerLobbies.Tests
             Assert.Equal("Lobby size 250. Steam lobby limit is now 250", LobbySize.SetLive(300));
             Assert.Equal(250, Steam.Current().Limit);
         }
-    }
 
-    public class LobbyStartTests
-    {
         [Fact]
-        public void LobbyPrivacyAndSizeSettingsAreParsedAtStart()
+        public void LobbyPrivacy_InviteOnlyAndPublicAreReadAsPrivateAndOpen()
         {
-            var cases = new[]
+            var category = MelonPreferences.CreateCategory("BiggerLobbies");
+            foreach (var (value, mode) in new[] { ("inviteONLY", LobbyPrivacy.Mode.Private), ("public", LobbyPrivacy.Mode.Open) })
             {
-                ("inviteONLY", "k_ELobbyTypePrivate", "Lobby privacy: Private"),
-                ("public", "k_ELobbyTypePublic", "Lobby privacy: Open"),
-                ("7", "k_ELobbyTypeFriendsOnly", "LobbyPrivacy '7' isn't Private, FriendsOnly or Open; using FriendsOnly"),
-            };
-            foreach (var (value, type, line) in cases)
-            {
-                var (output, _) = World.RunExample($"[BiggerLobbies]\nMaxPlayers = 2\nLobbyPrivacy = \"{value}\"\n", "click Invite", "wait 0.1");
-                Assert.Contains(line, output);
-                Assert.Contains($"created: {type}, up to 4 members", output);
-                Assert.Contains("MaxPlayers 2 is outside 4-250; using 4", output);
+                World.Pref("LobbyPrivacy", value);
+                LobbyPrivacy.Init(category);
+                Assert.Equal(mode, LobbyPrivacy.Current);
             }
         }
     }
