@@ -109,7 +109,7 @@ namespace BiggerLobbies.Integrations
             _nextCheck = now + 5f;
             try
             {
-                if (SceneManager.GetActiveScene().name != "Main") return;
+                if (SceneManager.GetActiveScene().name != "Main") { _remoteCodes.Clear(); return; }
                 if (!InstanceFinder.IsServer) return; // clients save themselves
                 var save = Singleton<SaveManager>.Instance;
                 if (save == null || save.IsSaving) return;
@@ -129,7 +129,7 @@ namespace BiggerLobbies.Integrations
 
         /// <summary>
         /// Only departures count. Joins just refresh the snapshot. The first run starts from an
-        /// empty set, so it never reports a leave. Duplicate codes collapse in the set.
+        /// empty set (cleared outside Main), so it never reports a leave. Duplicate codes collapse in the set.
         /// </summary>
         static bool ClientLeft()
         {

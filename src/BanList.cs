@@ -201,7 +201,7 @@ namespace BiggerLobbies.Integrations
 
         /// <summary>Drop characters that would break the config line</summary>
         private static string Clean(string n) =>
-            new string((n ?? "").Where(c => c != ',' && c != '(' && c != ')' && !char.IsControl(c)).ToArray()).Replace(" until ", " ").Trim();
+            new string((n ?? "").Where(c => c != ',' && c != '(' && c != ')' && !char.IsControl(c)).ToArray()).Replace(" until ", " ", StringComparison.OrdinalIgnoreCase).Trim();
 
         /// <summary>Reasons sit inside square brackets in the config line</summary>
         public static string CleanReason(string r)

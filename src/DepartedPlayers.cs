@@ -40,8 +40,8 @@ public static class DepartedPlayers
         // Gives "" when nothing is loaded or the path can't be read.
         try
         {
-            return Path.GetFileName(Singleton<LoadManager>.Instance?.LoadedGameFolderPath ?? "")
-                .TrimEnd('/', '\\');
+            return Path.GetFileName((Singleton<LoadManager>.Instance?.LoadedGameFolderPath ?? "")
+                .TrimEnd('/', '\\'));
         }
         catch { return ""; }
     }

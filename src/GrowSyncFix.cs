@@ -57,7 +57,12 @@ namespace BiggerLobbies.Integrations
             static void Postfix(GrowContainer __instance)
             {
                 if (!Server) return;
-                try { PushMoisture(__instance); }
+                try
+                {
+                    PushMoisture(__instance);
+                    var pot = __instance.TryCast<Pot>();
+                    if (pot != null && pot.Plant != null) pot.SetGrowthProgress_Client(pot.Plant.NormalizedGrowthProgress);
+                }
                 catch (Exception e) { MelonLogger.Error($"Plant sync (time skip) failed: {e}"); }
             }
         }

@@ -577,6 +577,8 @@ namespace BiggerLobbies.Integrations
             // collected.
             if (_spritesSearched && (_circle == null || !_circle.WasCollected)) return;
             _spritesSearched = true;
+            _circle = null;
+            _fade = null;
             foreach (Sprite s in Resources.FindObjectsOfTypeAll<Sprite>())
             {
                 if (s == null) continue;
