@@ -787,11 +787,12 @@ public static class DepartedPlayers
                 }
                 else
                 {
-                    // Only what's still owed, capped at what the host holds, rounded down to the cent.
+                    // Only what's still owed, capped at what the host holds, rounded to the cent
+                    // (the float cash a cent amount is read from can sit just below it).
                     mine = inv.cashInstance.Balance;
-                    // Example: owed 12.345 and balance 10.009 gives 10.00, and shortOf is set
+                    // Example: owed 12.34 and balance 10.00 gives 10.00, and shortOf is set
                     // because 10.00 is below 12.34.
-                    lost = (float)(Math.Floor(Math.Min(owed, (double)mine) * 100) / 100);
+                    lost = (float)(Math.Round(Math.Min(owed, (double)mine) * 100) / 100);
                     if (lost >= 0.01f)
                     {
                         try { inv.cashInstance.ChangeBalance(-lost); }
@@ -868,7 +869,7 @@ public static class DepartedPlayers
 
         float moneyBack = 0;
         if (cashIndex >= 0 && inv.cashInstance != null)
-            moneyBack = (float)(Math.Floor((double)(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f)) / 100);
+            moneyBack = (float)(Math.Round((double)(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f)) / 100);
 
         // Checked again after the wait, because the player may have rejoined or the file may have
         // changed since GiveBack.

@@ -1377,7 +1377,7 @@ namespace BiggerLobbies.Integrations
             ui.CrewsHeading.text = Heading("Saved crews", Crews.All.Count);
             // The key includes the crew awaiting delete confirmation, so arming Confirm rebuilds
             // the list and relabels the button.
-            string crewKey = string.Join("|", Crews.All.Select(c => c.Name + ":" + c.Members.Count)) + "|" + ui.ConfirmDeleteCrew;
+            string crewKey = string.Join("|", Crews.All.Select(c => c.Name + ":" + string.Join(",", ListKey(c.Members)))) + "|" + ui.ConfirmDeleteCrew;
             if (force || crewKey != ui.LastCrewKey)
             {
                 ui.LastCrewKey = crewKey;

@@ -103,9 +103,13 @@ namespace BiggerLobbies.Tests
             Whitelist.Add(b, "AccCrewB");
             _w.Run("type Crew name AccCrew", "click Save crew", "wait 0.1");
             Assert.Contains($"SavedCrews = \"AccCrew={a} (AccCrewA)|{b} (AccCrewB)\"", Prefs);
+            // Saved again with as many members, but another one: the row shows the new member.
+            Whitelist.Remove(b);
+            Whitelist.Add(A + 23, "AccCrewC");
+            Assert.Contains("AccCrewA, AccCrewC", _w.Run("type Crew name AccCrew", "click Save crew", "wait 0.1", "show"));
 
             Whitelist.Replace(new[] { new BanList.Entry(A + 22, "Other") });
-            BanList.Ban(b, "AccCrewB");
+            BanList.Ban(A + 23, "AccCrewC");
             Assert.Contains("Loaded AccCrew: 1 on the whitelist, 1 banned and left off", _w.Run("click Load", "wait 0.1", "show"));
             Assert.Equal(new[] { a }, Whitelist.Players.Select(p => p.SteamId));
             Assert.True(Whitelist.Enabled);

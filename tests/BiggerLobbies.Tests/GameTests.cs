@@ -222,17 +222,19 @@ namespace BiggerLobbies.Tests
         {
             ulong c = Id + 50;
             _w.HostGame();
+            // Cash the host already holds makes the give back measure a float difference.
+            _w.Run($"give {World.Me} cash 500");
             Directory.CreateDirectory(Path.GetDirectoryName(Inv(c)));
             const string empty = "\"{\\\"DataType\\\":\\\"ItemData\\\",\\\"DataVersion\\\":0,\\\"GameVersion\\\":\\\"1.0.0\\\",\\\"ID\\\":\\\"\\\",\\\"Quantity\\\":0}\"";
             const string text = "{\"Items\": [\n  \"{\\\"DataType\\\":\\\"ItemData\\\",\\\"ID\\\":\\\"\\u0041cid\\\",\\\"Quantity\\\":3,\\\"Note\\\":\\\"say \\\\\\\"hi]\\\\\\\"\\\"}\",\n  "
-                + empty + ",\n  \"{\\\"DataType\\\":\\\"C\\u0061shData\\\",\\\"ID\\\":\\\"cash\\\",\\\"Quantity\\\":1,\\\"CashBalance\\\":40.25}\"\n], \"Tail\": \"keep ] \\\"this\\\"\"}";
+                + empty + ",\n  \"{\\\"DataType\\\":\\\"C\\u0061shData\\\",\\\"ID\\\":\\\"cash\\\",\\\"Quantity\\\":1,\\\"CashBalance\\\":40.37}\"\n], \"Tail\": \"keep ] \\\"this\\\"\"}";
             File.WriteAllText(Inv(c), text);
             Settle(c);
             string o = _w.Open("Players");
             Assert.Contains("$40  [Take items]", o);
             Assert.Contains("Took everything from", _w.Run("click Take items", "show"));
             Assert.Equal(3u, Mine.GetAmountOfItem("Acid"));
-            Assert.Equal(40.25f, Mine.cashInstance.Balance);
+            Assert.Equal(540.37f, Mine.cashInstance.Balance);
             Assert.Equal("say \"hi]\"", (string)JsonNode.Parse(Mine.GetAllInventorySlots()[0].ItemInstance.GetItemData().GetJson(false))["Note"]);
             Assert.Equal("{\"Items\": [\n  " + empty + ",\n  " + empty
                 + ",\n  \"{\\\"DataType\\\":\\\"CashData\\\",\\\"ID\\\":\\\"cash\\\",\\\"Quantity\\\":1,\\\"CashBalance\\\":0.0}\"\n], \"Tail\": \"keep ] \\\"this\\\"\"}",
@@ -243,7 +245,7 @@ namespace BiggerLobbies.Tests
             o = _w.Run("wait 1.1", "click Give back", "wait 1", "show");
             Assert.Contains("(Returned)", o);
             Assert.Equal("{\"Items\": [\n  \"{\\\"DataType\\\":\\\"ItemData\\\",\\\"ID\\\":\\\"Acid\\\",\\\"Quantity\\\":3,\\\"Note\\\":\\\"say \\\\\\\"hi]\\\\\\\"\\\"}\",\n  " + empty
-                + ",\n  \"{\\\"DataType\\\":\\\"CashData\\\",\\\"ID\\\":\\\"cash\\\",\\\"Quantity\\\":1,\\\"CashBalance\\\":40.25}\"\n], \"Tail\": \"keep ] \\\"this\\\"\"}",
+                + ",\n  \"{\\\"DataType\\\":\\\"CashData\\\",\\\"ID\\\":\\\"cash\\\",\\\"Quantity\\\":1,\\\"CashBalance\\\":40.37}\"\n], \"Tail\": \"keep ] \\\"this\\\"\"}",
                 File.ReadAllText(Inv(c)));
         }
 
