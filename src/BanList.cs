@@ -133,8 +133,8 @@ namespace BiggerLobbies.Integrations
                     // A time without a zone is read as UTC, and one with an offset is converted to
                     // UTC. An unreadable time keeps the ban but makes it permanent.
                     if (DateTime.TryParse(untilText.Trim(), CultureInfo.InvariantCulture,
-                            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var t0))
-                        until = DateTime.SpecifyKind(t0, DateTimeKind.Utc);
+                            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed))
+                        until = DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
                     else
                         MelonLogger.Warning($"Banned players: couldn't read the end time '{untilText.Trim()}' for {id}; treating the ban as permanent");
                 }
@@ -287,7 +287,7 @@ namespace BiggerLobbies.Integrations
                 return;
             }
             // The until time is fixed when the ban goes in
-            DateTime? until = length is TimeSpan length0 ? DateTime.UtcNow + length0 : (DateTime?)null;
+            DateTime? until = length is TimeSpan span ? DateTime.UtcNow + span : (DateTime?)null;
             // Re-banning replaces the earlier entry, so the new length and reason apply and each
             // ID has one entry.
             _bans.RemoveAll(b => b.SteamId == id);

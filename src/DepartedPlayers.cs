@@ -395,8 +395,8 @@ public static class DepartedPlayers
             // Read the raw file, not what was listed a moment ago: the scan can be up to two seconds old.
             var text = File.ReadAllText(file);
             var items = ReadItems(text, out var literals, out var fileText);
-            float myCash = CashOf(literals, out var cashIndex);
-            if (items.Count == 0 && myCash < 0.01f) { Invalidate(); return "They aren't carrying anything"; }
+            float cash = CashOf(literals, out var cashIndex);
+            if (items.Count == 0 && cash < 0.01f) { Invalidate(); return "They aren't carrying anything"; }
 
             Directory.CreateDirectory(TakenDir);
             var stamp = Stamp();
@@ -433,14 +433,14 @@ public static class DepartedPlayers
                 record.Slots.Add(new TakenSlot { Index = s.Index, Literal = s.Json, Id = s.Id, Quantity = needs, Returned = 0 });
             }
 
-            if (myCash >= 0.01f && cashIndex >= 0 && player.cashInstance != null)
+            if (cash >= 0.01f && cashIndex >= 0 && player.cashInstance != null)
             {
-                player.cashInstance.ChangeBalance(myCash);
+                player.cashInstance.ChangeBalance(cash);
                 // Only the first CashBalance is rewritten, and it keeps a decimal form. The rest
                 // of the slot's text is unchanged.
                 replace[cashIndex] = MiniJson.Quote(CashRx.Replace(literals[cashIndex].Value, "\"CashBalance\":0.0", 1));
-                taken.Add("$" + myCash.ToString("N0") + " cash");
-                record.Cash = myCash;
+                taken.Add("$" + cash.ToString("N0") + " cash");
+                record.Cash = cash;
             }
 
             if (replace.Count > 0)
@@ -688,8 +688,8 @@ public static class DepartedPlayers
             var inv = PlayerSingleton<PlayerInventory>.Instance;
             if (inv == null) return "Your inventory isn't ready";
 
-            var file_text = File.ReadAllText(file);
-            var literals = ParseItemsArray(file_text);
+            var fileText = File.ReadAllText(file);
+            var literals = ParseItemsArray(fileText);
             // Every slot index in the record is checked against these.
             if (literals.Count == 0) return "Couldn't read " + name + "'s saved inventory";
 
@@ -770,7 +770,7 @@ public static class DepartedPlayers
             }
 
             int cashIndex = -1;
-            float mine = 0, lost = 0;
+            float cashBefore = 0, cashAsked = 0;
             double owed = record.Cash - record.CashReturned;
             if (owed >= 0.01)
             {
@@ -789,17 +789,17 @@ public static class DepartedPlayers
                 {
                     // Only what's still owed, capped at what the host holds, rounded to the cent
                     // (the float cash a cent amount is read from can sit just below it).
-                    mine = inv.cashInstance.Balance;
+                    cashBefore = inv.cashInstance.Balance;
                     // Example: owed 12.34 and balance 10.00 gives 10.00, and shortOf is set
                     // because 10.00 is below 12.34.
-                    lost = (float)(Math.Round(Math.Min(owed, (double)mine) * 100) / 100);
-                    if (lost >= 0.01f)
+                    cashAsked = (float)(Math.Round(Math.Min(owed, (double)cashBefore) * 100) / 100);
+                    if (cashAsked >= 0.01f)
                     {
-                        try { inv.cashInstance.ChangeBalance(-lost); }
+                        try { inv.cashInstance.ChangeBalance(-cashAsked); }
                         catch (Exception e) { MelonLogger.Warning("Couldn't take the cash out of your inventory: " + e.Message); }
                     }
-                    else { lost = 0; cashIndex = -1; }
-                    if (lost < owed - 0.005) shortOf = true;
+                    else { cashAsked = 0; cashIndex = -1; }
+                    if (cashAsked < owed - 0.005) shortOf = true;
                 }
             }
 
@@ -811,7 +811,7 @@ public static class DepartedPlayers
             // Set before the coroutine starts and cleared in FinishGiveBack whatever happens
             // there. Until then, Take and another GiveBack refuse.
             _givingBack = true;
-            MelonCoroutines.Start(FinishGiveBack(record, file, name, inv, pending, stock, cashIndex, mine, lost, busy, shortOf, done));
+            MelonCoroutines.Start(FinishGiveBack(record, file, name, inv, pending, stock, cashIndex, cashBefore, cashAsked, busy, shortOf, done));
             return "Giving back to " + name + "...";
         }
         catch (Exception e)

@@ -136,7 +136,7 @@ namespace BiggerLobbies.Integrations
             // The loop sits in its own iterator because a yield can't be inside a try that has a
             // catch. This wrapper holds only the finally, which clears the flag however the loop
             // ends, so a later scene load can try again.
-            try { foreach (object _ in InjectLoop(inGame)) yield return _; }
+            try { foreach (object step in InjectLoop(inGame)) yield return step; }
             finally { _injecting[inGame ? 1 : 0] = false; }
         }
 
@@ -834,11 +834,11 @@ namespace BiggerLobbies.Integrations
         private static void Header(Ui ui, MenuScreen screen, Action back, bool main)
         {
             Button b = Btn(ui, screen.transform, "Back", 0, 88, back);
-            var rt0 = b.GetComponent<RectTransform>();
-            rt0.anchorMin = rt0.anchorMax = new Vector2(0, 1);
-            rt0.pivot = new Vector2(0, 0.5f);
-            rt0.anchoredPosition = new Vector2(20, -32);
-            rt0.sizeDelta = new Vector2(88, AvatarS);
+            var rb = b.GetComponent<RectTransform>();
+            rb.anchorMin = rb.anchorMax = new Vector2(0, 1);
+            rb.pivot = new Vector2(0, 0.5f);
+            rb.anchoredPosition = new Vector2(20, -32);
+            rb.sizeDelta = new Vector2(88, AvatarS);
             // Closes both windows, and in game resumes from the pause menu too.
             Button x = Btn(ui, screen.transform, "×", 0, RowH, () => CloseAll(ui));
             var rx = x.GetComponent<RectTransform>();
@@ -946,13 +946,13 @@ namespace BiggerLobbies.Integrations
             Transform P(int i) => ui.Pages[i].transform;
 
             // Lobby tab: who can join, lobby size and Discord.
-            Transform access = P(2);
+            Transform lobbyTab = P(2);
             RectTransform card;
-            Section(ui, access, "Lobby", out card, true);
+            Section(ui, lobbyTab, "Lobby", out card, true);
 
             // A zero-high row still adds one gap of the page's spacing.
-            Spacer(ui, access, 0);
-            RectTransform priv = Row(ui, access, RowH);
+            Spacer(ui, lobbyTab, 0);
+            RectTransform priv = Row(ui, lobbyTab, RowH);
             Text(ui, priv, "Who can join", LabelX, 180f, null, 14f);
             float px = ControlX;
             foreach (LobbyPrivacy.Mode mode in Enum.GetValues(typeof(LobbyPrivacy.Mode)))
@@ -963,10 +963,10 @@ namespace BiggerLobbies.Integrations
                 ui.PrivacyButtons.Add((b, m));
                 px += 128f;
             }
-            ui.PrivacyHint = Hint(ui, access, "", ControlX);
+            ui.PrivacyHint = Hint(ui, lobbyTab, "", ControlX);
 
             // Lobby size: a copy of the game's own slider row.
-            GameObject sizeGo = UnityEngine.Object.Instantiate(ui.SliderT, access);
+            GameObject sizeGo = UnityEngine.Object.Instantiate(ui.SliderT, lobbyTab);
             sizeGo.name = "LobbySize";
             // The copied row is re-anchored at the top left so the page's layout stacks it like
             // the others.
@@ -1001,16 +1001,16 @@ namespace BiggerLobbies.Integrations
                 _applySizeAt = Time.unscaledTime + 0.6f; // applied once it stops moving
                 ui.SizeValue.text = _pendingSize.ToString();
             }));
-            ui.SizeHint = Hint(ui, access, "", ControlX);
+            ui.SizeHint = Hint(ui, lobbyTab, "", ControlX);
 
-            Section(ui, access, "Discord", out card, false);
-            Hint(ui, access, "Shown under 'Playing Schedule I' on your Discord profile while the game runs", LabelX);
-            Spacer(ui, access, 4);
-            DiscordRow(ui, access, "Rich presence", () => DiscordPresence.Enabled, v => DiscordPresence.Enabled = v);
-            DiscordRow(ui, access, "Player count", () => DiscordPresence.ShowPlayers, v => DiscordPresence.ShowPlayers = v);
-            DiscordRow(ui, access, "Lobby type", () => DiscordPresence.ShowLobbyType, v => DiscordPresence.ShowLobbyType = v);
-            DiscordRow(ui, access, "Save name", () => DiscordPresence.ShowSaveName, v => DiscordPresence.ShowSaveName = v);
-            ui.DiscordHint = Hint(ui, access, "");
+            Section(ui, lobbyTab, "Discord", out card, false);
+            Hint(ui, lobbyTab, "Shown under 'Playing Schedule I' on your Discord profile while the game runs", LabelX);
+            Spacer(ui, lobbyTab, 4);
+            DiscordRow(ui, lobbyTab, "Rich presence", () => DiscordPresence.Enabled, v => DiscordPresence.Enabled = v);
+            DiscordRow(ui, lobbyTab, "Player count", () => DiscordPresence.ShowPlayers, v => DiscordPresence.ShowPlayers = v);
+            DiscordRow(ui, lobbyTab, "Lobby type", () => DiscordPresence.ShowLobbyType, v => DiscordPresence.ShowLobbyType = v);
+            DiscordRow(ui, lobbyTab, "Save name", () => DiscordPresence.ShowSaveName, v => DiscordPresence.ShowSaveName = v);
+            ui.DiscordHint = Hint(ui, lobbyTab, "");
 
             // Access tab: whitelist, saved crews and bans.
 
@@ -1449,8 +1449,8 @@ namespace BiggerLobbies.Integrations
                 foreach (HostPlayers.Row p in players)
                 {
                     ModHandshake.Hello hello =
-                        p.SteamId != 0 && ModHandshake.TryGet(p.SteamId, out ModHandshake.Hello h0)
-                            ? h0 : null;
+                        p.SteamId != 0 && ModHandshake.TryGet(p.SteamId, out ModHandshake.Hello said)
+                            ? said : null;
                     string missing = hello == null ? "" : ModsLine(hello);
                     // A row with a missing or extra mods line is 48 high. The name moves up 8 and
                     // the line sits 10 below centre.
@@ -1586,7 +1586,7 @@ namespace BiggerLobbies.Integrations
                     Text(ui, r, TakenAgo(t.Utc), ui.RowW - 104f - give, 96f, Muted, LabelX).alignment =
                         TextAlignmentOptions.MidlineRight;
                     if (t.Record == null) continue;
-                    Button give2 = RightBtn(ui, r, "Give back", 0f, 112f, () =>
+                    Button giveBack = RightBtn(ui, r, "Give back", 0f, 112f, () =>
                     {
                         // GiveBack returns a status now, and may report again later through the
                         // callback. That callback also invalidates the item list and forces a
@@ -1601,8 +1601,8 @@ namespace BiggerLobbies.Integrations
                     });
                     if (t.Record.AllReturned)
                     {
-                        SetLabel(give2, "Returned");
-                        give2.interactable = false;
+                        SetLabel(giveBack, "Returned");
+                        giveBack.interactable = false;
                     }
                 }
                 Stripe(ui.TakenList);

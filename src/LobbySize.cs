@@ -31,7 +31,7 @@ namespace BiggerLobbies.Integrations
         public const int Max = 250;
 
         /// <summary>The default lobby size.</summary>
-        public const int Tested = 20;
+        public const int Default = 20;
 
         /// <summary>
         /// Both are null until Init. SetLive checks _entry, and FakePlayers reads 0 until then.
@@ -55,9 +55,9 @@ namespace BiggerLobbies.Integrations
         {
             _entry = cat.CreateEntry(
                 "MaxPlayers",
-                Tested,
+                Default,
                 "Max players",
-                $"Lobby size, {Min} to {Max}. Default {Tested}. If you edit this file, restart the game. The host panel changes it without a restart.");
+                $"Lobby size, {Min} to {Max}. Default {Default}. If you edit this file, restart the game. The host panel changes it without a restart.");
 
             int wanted = _entry.Value;
             // Out-of-range values are clamped for this run but not written back to the file: 300
@@ -234,11 +234,11 @@ namespace BiggerLobbies.Integrations
         // ------------------------------------------------------- lobby screen
 
         /// <summary>How many players the lobby pad grid can show.</summary>
-        public static int MaxShown => grid_Constraint_Max;
+        public static int MaxShown => GridCapacity;
         /// <summary>
         /// 20 pads per row times 5 rows gives 100.
         /// </summary>
-        private const int grid_Constraint_Max = 100;
+        private const int GridCapacity = 100;
 
         private static GridLayoutGroup _grid;
 

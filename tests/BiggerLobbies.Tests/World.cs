@@ -70,7 +70,7 @@ namespace BiggerLobbies.Tests
             Whitelist.SetEnabled(false);
             foreach (var c in Crews.All.ToList()) Crews.Delete(c.Name);
             LobbyPrivacy.Set(LobbyPrivacy.Mode.FriendsOnly);
-            LobbySize.SetLive(LobbySize.Tested);
+            LobbySize.SetLive(LobbySize.Default);
             foreach (var d in new[] { "Saves", Path.Combine("UserData", "BiggerLobbies") })
                 if (Directory.Exists(d)) Directory.Delete(d, true);
             Game.LoadMenu();
