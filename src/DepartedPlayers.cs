@@ -198,7 +198,7 @@ public static class DepartedPlayers
                 var file = Path.Combine(dir, "Inventory.json");
                 if (!File.Exists(file)) continue;
                 var text = File.ReadAllText(file);
-                var items = ReadItems(text, out var all, out _);
+                var items = ReadItems(text, out var all);
                 float cash = CashOf(all, out _);
                 // Under a cent of cash with no items counts as carrying nothing.
                 if (items.Count == 0 && cash < 0.01f) continue;
@@ -229,9 +229,8 @@ public static class DepartedPlayers
     static readonly Regex TypeRx = new("\"DataType\"\\s*:\\s*\"([^\"]*)\"");
     static readonly Regex CashRx = new("\"CashBalance\"\\s*:\\s*(-?[0-9.eE+-]+)");
 
-    static List<Slot> ReadItems(string text, out List<Literal> literals, out string fileText)
+    static List<Slot> ReadItems(string text, out List<Literal> literals)
     {
-        fileText = text;
         literals = ParseItemsArray(text);
         var slots = new List<Slot>();
         for (int i = 0; i < literals.Count; i++)
@@ -394,7 +393,7 @@ public static class DepartedPlayers
 
             // Read the raw file, not what was listed a moment ago: the scan can be up to two seconds old.
             var text = File.ReadAllText(file);
-            var items = ReadItems(text, out var literals, out var fileText);
+            var items = ReadItems(text, out var literals);
             float cash = CashOf(literals, out var cashIndex);
             if (items.Count == 0 && cash < 0.01f) { Invalidate(); return "They aren't carrying anything"; }
 
@@ -447,7 +446,7 @@ public static class DepartedPlayers
             {
                 // The file is written only after the host has received the items and cash. The
                 // record follows, and if it fails this take can't be given back.
-                File.WriteAllText(file, Splice(fileText, literals, replace));
+                File.WriteAllText(file, Splice(text, literals, replace));
 
                 string recordName = null;
                 try
@@ -792,7 +791,7 @@ public static class DepartedPlayers
                     cashBefore = inv.cashInstance.Balance;
                     // Example: owed 12.34 and balance 10.00 gives 10.00, and shortOf is set
                     // because 10.00 is below 12.34.
-                    cashAsked = (float)(Math.Round(Math.Min(owed, (double)cashBefore) * 100) / 100);
+                    cashAsked = (float)(Math.Round(Math.Min(owed, cashBefore) * 100) / 100);
                     if (cashAsked >= 0.01f)
                     {
                         try { inv.cashInstance.ChangeBalance(-cashAsked); }
@@ -869,7 +868,7 @@ public static class DepartedPlayers
 
         float moneyBack = 0;
         if (cashIndex >= 0 && inv.cashInstance != null)
-            moneyBack = (float)(Math.Round((double)(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f)) / 100);
+            moneyBack = (float)(Math.Round(Math.Min(cashAsked, cashBefore - inv.cashInstance.Balance) * 100f) / 100);
 
         // Checked again after the wait, because the player may have rejoined or the file may have
         // changed since GiveBack.

@@ -83,7 +83,7 @@ namespace BiggerLobbies.Integrations
                 if (every <= 0) return;
                 try
                 {
-                    int id = ((UnityEngine.Object)__instance).GetInstanceID();
+                    int id = __instance.GetInstanceID();
                     // A pot seen for the first time starts at 0, so its first push comes after
                     // `every` minutes.
                     Ticks.TryGetValue(id, out int t);
@@ -91,7 +91,7 @@ namespace BiggerLobbies.Integrations
                     // The mask clears the sign bit so a negative instance id still gives 0–6. For
                     // example, with every=30 and a head start of 3, later pushes come every 27
                     // minutes.
-                    Ticks[id] = ((id & int.MaxValue) % 7); // per-pot head start of 0 to 6 minutes
+                    Ticks[id] = (id & int.MaxValue) % 7; // per-pot head start of 0 to 6 minutes
                     PushMoisture(__instance);
                     var plant = __instance.Plant;
                     // An empty pot only gets its moisture sent; growth needs a plant.

@@ -78,7 +78,7 @@ namespace BiggerLobbies.Integrations
         private const float AvatarS = 28f;
 
         // Length for new bans, chosen on the Access tab; null is forever.
-        private static Nullable<TimeSpan> _banLength;
+        private static TimeSpan? _banLength;
 
         // Set while a slider changes a preference; saved once the mouse is let go.
         private static bool _prefsDirty;
@@ -249,7 +249,6 @@ namespace BiggerLobbies.Integrations
             int exitPriority = src != null ? src.ExitInputPriority : 0;
 
             List<Toggle> tabButtons = new List<Toggle>();
-            Transform tabBar = null;
             if (keepTemplates && src != null && src.Categories != null)
             {
                 for (int i = 0; i < src.Categories.Length; i++)
@@ -260,7 +259,7 @@ namespace BiggerLobbies.Integrations
             }
             // The tab bar is the parent of the first category toggle, and only counts when there
             // are at least four toggles.
-            tabBar = tabButtons.Count >= 4 ? tabButtons[0].transform.parent : null;
+            Transform tabBar = tabButtons.Count >= 4 ? tabButtons[0].transform.parent : null;
 
             // DestroyImmediate, so the component is gone before the child search and before
             // MenuScreen is added.
@@ -273,7 +272,7 @@ namespace BiggerLobbies.Integrations
             for (int i = go.transform.childCount - 1; i >= 0; i--)
             {
                 Transform c = go.transform.GetChild(i);
-                if (c.name == "Background" | c.name == "Title" | c.name == "Content") continue;
+                if (c.name == "Background" || c.name == "Title" || c.name == "Content") continue;
                 // IsChildOf is also true for the tab bar itself, so whichever child holds it, or
                 // is it, stays.
                 if (tabBar != null && tabBar.IsChildOf(c)) continue;
@@ -676,8 +675,7 @@ namespace BiggerLobbies.Integrations
         {
             var row = Row(ui, parent, 20f);
             row.name = "Hint";
-            var t = Text(ui, row, s, x, ui.RowW - x, Muted, LabelX, false);
-            return t;
+            return Text(ui, row, s, x, ui.RowW - x, Muted, 12f, false);
         }
 
         // The clone keeps the game's tab bar; its four tabs switch this window's pages.
@@ -726,7 +724,7 @@ namespace BiggerLobbies.Integrations
             // SetActive doesn't rebuild layout straight away. Rebuilt now, and once more next
             // frame for anything that measures its own text.
             RelayoutPage(ui, i);
-            MelonLoader.MelonCoroutines.Start(RelayoutNextFrame(ui, i));
+            MelonCoroutines.Start(RelayoutNextFrame(ui, i));
             // Each tab opens at the top.
             var scroll = ui.Layout.GetComponentInParent<ScrollRect>();
             if (scroll != null) scroll.verticalNormalizedPosition = 1f;
@@ -955,9 +953,8 @@ namespace BiggerLobbies.Integrations
             RectTransform priv = Row(ui, lobbyTab, RowH);
             Text(ui, priv, "Who can join", LabelX, 180f, null, 14f);
             float px = ControlX;
-            foreach (LobbyPrivacy.Mode mode in Enum.GetValues(typeof(LobbyPrivacy.Mode)))
+            foreach (LobbyPrivacy.Mode m in Enum.GetValues(typeof(LobbyPrivacy.Mode)))
             {
-                LobbyPrivacy.Mode m = mode;
                 Button b = Btn(ui, priv, LobbyPrivacy.Label(m), px, 120f,
                     () => { SetStatus(ui, LobbyPrivacy.Set(m)); RefreshStatic(ui); });
                 ui.PrivacyButtons.Add((b, m));
@@ -1072,11 +1069,9 @@ namespace BiggerLobbies.Integrations
             RectTransform banLen = Row(ui, blackTab, RowH);
             Text(ui, banLen, "Ban length", LabelX, 180f, null, 14f);
             float lx = ControlX;
-            foreach ((string label, Nullable<TimeSpan> value) in BanLength.Options)
+            foreach ((string label, TimeSpan? value) in BanLength.Options)
             {
-                Nullable<TimeSpan> v = value;
-                string l = label;
-                Button b = Btn(ui, banLen, label, lx, 100f, () => { _banLength = v; SetStatus(ui, "New bans: " + l.ToLowerInvariant()); RefreshStatic(ui); });
+                Button b = Btn(ui, banLen, label, lx, 100f, () => { _banLength = value; SetStatus(ui, "New bans: " + label.ToLowerInvariant()); RefreshStatic(ui); });
                 ui.BanLenButtons.Add((b, value));
                 lx += 108f;
             }
@@ -1176,7 +1171,7 @@ namespace BiggerLobbies.Integrations
         private static void RefreshStatic(Ui ui)
         {
             foreach ((Button b, LobbyPrivacy.Mode m) in ui.PrivacyButtons) Highlight(b, LobbyPrivacy.Current == m);
-            foreach ((Button b, Nullable<TimeSpan> v) in ui.BanLenButtons)
+            foreach ((Button b, TimeSpan? v) in ui.BanLenButtons)
             {
                 // Null equals null here, so Forever is selected when no length is set. It is
                 // coloured as danger rather than accent.
@@ -1771,9 +1766,8 @@ namespace BiggerLobbies.Integrations
             ui.NoMatch = Text(ui, noneRow, "", LabelX, ui.RowW - LabelX, Muted, 13f);
             noneRow.gameObject.SetActive(false);
 
-            foreach (Friends.Friend f in friends)
+            foreach (Friends.Friend fr in friends)
             {
-                Friends.Friend fr = f;
                 RectTransform r = Row(ui, list, RowH);
                 ui.PickerRows.Add((r.gameObject, fr.Name ?? ""));
                 bool already = Whitelist.Contains(fr.SteamId);
@@ -2157,7 +2151,7 @@ namespace BiggerLobbies.Integrations
             public string LastPlayersKey = "";
             public string LastWhiteKey = "";
             public string LastBlackKey = "";
-            public readonly List<(Button, Nullable<TimeSpan>)> BanLenButtons = new List<(Button, Nullable<TimeSpan>)>();
+            public readonly List<(Button, TimeSpan?)> BanLenButtons = new List<(Button, TimeSpan?)>();
             public TextMeshProUGUI CrewsHeading = null;
             public TextMeshProUGUI DepartedHeading = null;
             public RectTransform Departed = null;

@@ -83,7 +83,7 @@ public static class KickNotice
             var bytes = Encoding.ASCII.GetBytes($"{Prefix}{steamId}|{kind.ToString().ToLowerInvariant()}|{secs}{(note.Length > 0 ? "|" + note : "")}");
             // One byte longer than the text; that last byte stays zero as a terminator, which the
             // reader trims.
-            var data = new Il2CppStructArray<byte>((long)(bytes.Length + 1));
+            var data = new Il2CppStructArray<byte>(bytes.Length + 1);
             for (int i = 0; i < bytes.Length; i++) data[i] = bytes[i];
             SteamMatchmaking.SendLobbyChatMsg(lobby, data, data.Length);
             Log.Info($"Sent {kind} notice to {steamId}");
@@ -94,7 +94,7 @@ public static class KickNotice
     /// <summary>Plain ASCII only, no control characters, no '|', capped at 60 characters</summary>
     private static string Ascii(string s)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (char c in s ?? "")
             if (c >= 32 && c < 127 && c != '|') sb.Append(c);
         string t = sb.ToString().Trim();

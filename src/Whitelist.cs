@@ -24,7 +24,7 @@ namespace BiggerLobbies.Integrations
         /// Callers can't change _allowed through it.
         /// </summary>
         public static IReadOnlyList<BanList.Entry> Players =>
-            _allowed.OrderByDescending(e => (int)Friends.StateOf(e.SteamId)).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            _allowed.OrderByDescending(e => Friends.StateOf(e.SteamId)).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
 
         public static void Init(MelonPreferences_Category cat)
         {
