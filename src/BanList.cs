@@ -331,7 +331,7 @@ namespace BiggerLobbies.Integrations
             }
             // Time left on the ban, or null when it is permanent.
             TimeSpan? length = entry.Until.HasValue ? entry.Until.Value - DateTime.UtcNow : (TimeSpan?)null;
-            KickNotice.Remove(conn, steamId, KickNotice.Kind.Ban, length, entry.Reason, conn.Authenticated ? 1.5f : 0.5f);
+            KickNotice.Remove(conn, steamId, KickNotice.Kind.Ban, length, entry.Reason, conn.Authenticated ? KickNotice.DisconnectDelay : KickNotice.QuickDelay);
             return true;
         }
     }

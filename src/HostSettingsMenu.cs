@@ -987,8 +987,8 @@ namespace BiggerLobbies.Integrations
             ui.Size.onValueChanged = new Slider.SliderEvent();
             ui.Size.wholeNumbers = true;
             // Whole numbers from 4 to 250. The value shown follows the slider while dragging.
-            ui.Size.minValue = 4f;
-            ui.Size.maxValue = 250f;
+            ui.Size.minValue = LobbySize.Min;
+            ui.Size.maxValue = LobbySize.Max;
             ui.Size.SetValueWithoutNotify(LobbySize.MaxPlayers);
             ui.Size.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)((float v) =>
             {
@@ -1462,7 +1462,7 @@ namespace BiggerLobbies.Integrations
                     if (hello != null)
                     {
                         bool older = ModHandshake.CompareToMine(hello.Version) < 0;
-                        Text(ui, r, "v" + hello.Version, ui.RowW - 308 - 72, 64, older ? Blocked : Muted, LabelX, plain: true).alignment = TextAlignmentOptions.MidlineRight;
+                        Text(ui, r, "v" + hello.Version, ui.RowW - 308 - 72, 64, older ? Blocked : Muted, 12f, plain: true).alignment = TextAlignmentOptions.MidlineRight;
                     }
                     // The ping sits left of the buttons; its text is filled in below on every refresh.
                     TextMeshProUGUI ping = Text(ui, r, "", ui.RowW - 308, 72, Muted, 13f);
@@ -1537,7 +1537,7 @@ namespace BiggerLobbies.Integrations
                     }
                     if (g.Items.Count > limit)
                     {
-                        Text(ui, r, $"+{g.Items.Count - limit}", x + 2f, RowH, Muted, LabelX);
+                        Text(ui, r, $"+{g.Items.Count - limit}", x + 2f, RowH, Muted, 12f);
                         x += 40f;
                     }
                     // Cash shows only from one cent up.
@@ -1578,7 +1578,7 @@ namespace BiggerLobbies.Integrations
                     // to give back.
                     float give = t.Record != null ? 120f : 0f;
                     Text(ui, r, t.Summary, 198f, ui.RowW - LabelX - 186f - 112f - give, Muted, 13f, plain: true);
-                    Text(ui, r, TakenAgo(t.Utc), ui.RowW - 104f - give, 96f, Muted, LabelX).alignment =
+                    Text(ui, r, TakenAgo(t.Utc), ui.RowW - 104f - give, 96f, Muted, 12f).alignment =
                         TextAlignmentOptions.MidlineRight;
                     if (t.Record == null) continue;
                     Button giveBack = RightBtn(ui, r, "Give back", 0f, 112f, () =>
@@ -1659,7 +1659,7 @@ namespace BiggerLobbies.Integrations
                     Avatar(r, id, Blocked);
                     bool hasReason = e.Reason.Length > 0;
                     Text(ui, r, name, NameX, hasReason ? 170f : 312f, null, 14f, plain: true);
-                    if (hasReason) Text(ui, r, e.Reason, 228f, 190f, Muted, LabelX, plain: true);
+                    if (hasReason) Text(ui, r, e.Reason, 228f, 190f, Muted, 12f, plain: true);
                     Text(ui, r, BanList.Remaining(e), 424f, 150f, e.Permanent ? Blocked : Muted, 13f);
                     RightBtn(ui, r, "Unban", 0f, 100f,
                         () =>
@@ -1761,7 +1761,7 @@ namespace BiggerLobbies.Integrations
             find.name = "Search";
             ui.Search = SearchBox(ui, find);
             RectTransform countRow = Row(ui, list, 24f);
-            ui.PickerCount = Text(ui, countRow, "", LabelX, ui.RowW - LabelX, Muted, LabelX);
+            ui.PickerCount = Text(ui, countRow, "", LabelX, ui.RowW - LabelX, Muted, 12f);
             RectTransform noneRow = Row(ui, list, AvatarS);
             ui.NoMatch = Text(ui, noneRow, "", LabelX, ui.RowW - LabelX, Muted, 13f);
             noneRow.gameObject.SetActive(false);
@@ -1776,7 +1776,7 @@ namespace BiggerLobbies.Integrations
                 var nm = Text(ui, r, fr.Name, NameX, 300, null, 14f, plain: true);
                 if (fr.InThisGame) nm.color = Playing;
                 else if (!fr.Online && !banned) nm.color = Muted;
-                if (fr.InThisGame) Text(ui, r, "Playing Schedule I", 360, 180, Playing, LabelX);
+                if (fr.InThisGame) Text(ui, r, "Playing Schedule I", 360, 180, Playing, 12f);
                 Button b = null;
                 // b is assigned first so the click handler can capture it and mark that same
                 // button done.

@@ -238,7 +238,7 @@ namespace BiggerLobbies.Integrations
         /// <summary>
         /// 20 pads per row times 5 rows gives 100.
         /// </summary>
-        private const int GridCapacity = 100;
+        private const int GridCapacity = PerRow * MaxRows;
 
         private static GridLayoutGroup _grid;
 
@@ -335,7 +335,7 @@ namespace BiggerLobbies.Integrations
                 if (live > MaxShown) r.gameObject.SetActive(false);
             }
 
-            if (MaxPlayers <= 20) return 0; // at or under the default the prefab's own layout stays
+            if (MaxPlayers <= Default) return 0; // at or under the default the prefab's own layout stays
 
             // Reconfigures only when the grid isn't already 20 fixed columns, so the invite button
             // is moved once per grid rather than on every call.
@@ -356,7 +356,7 @@ namespace BiggerLobbies.Integrations
         // ------------------------------------------------------- max players
 
         /// <summary>The lobby size in use, between Min and Max.</summary>
-        public static int MaxPlayers { get; private set; } = 20;
+        public static int MaxPlayers { get; private set; } = Default;
 
         private static int _lastLogged = -1;
         /// <summary>

@@ -153,7 +153,7 @@ public static class ModHandshake
             var data = new Il2CppStructArray<byte>(bytes.Length + 1);
             for (int i = 0; i < bytes.Length; i++) data[i] = bytes[i];
             SteamMatchmaking.SendLobbyChatMsg(lobby, data, data.Length);
-            Log.Info($"Sent hello to the host: version {"2.0.0"}, {bytes.Length} bytes");
+            Log.Info($"Sent hello to the host: version 2.0.0, {bytes.Length} bytes");
         }
         catch (Exception e) { MelonLogger.Warning("Couldn't send the hello to the host: " + e.Message); }
     }

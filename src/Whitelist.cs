@@ -99,7 +99,7 @@ namespace BiggerLobbies.Integrations
                 _lastRefusedLog[steamId] = now;
                 Log.Info($"Refused {Friends.NameOf(steamId)} ({steamId}): not on the whitelist");
             }
-            KickNotice.Remove(conn, steamId, KickNotice.Kind.Whitelist, null, "", conn.Authenticated ? 1.5f : 0.5f);
+            KickNotice.Remove(conn, steamId, KickNotice.Kind.Whitelist, null, "", conn.Authenticated ? KickNotice.DisconnectDelay : KickNotice.QuickDelay);
             return true;
         }
     }
