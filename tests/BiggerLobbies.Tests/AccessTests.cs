@@ -44,7 +44,7 @@ namespace BiggerLobbies.Tests
         private static string Prefs => File.ReadAllText(Path.Combine("UserData", "MelonPreferences.cfg"));
 
         [Fact]
-        public void J8_BanDisconnectsRefusesAndUnbanLetsBackIn()
+        public void BanDisconnectsRefusesAndUnbanLetsBackIn()
         {
             ulong a = A + 1, b = A + 2;
             _w.HostGame();
@@ -74,7 +74,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J9_WhitelistLetsOnlyListedPlayersIn()
+        public void WhitelistLetsOnlyListedPlayersIn()
         {
             ulong @in = A + 10, @out = A + 11, banned = A + 12;
             _w.Run($"friend {@in} AccListed", $"friend {@out} AccUnlisted", $"friend {banned} AccBanned", "click Host settings", "click Access", "click On");
@@ -95,7 +95,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J10_SavedCrewBecomesTheWhitelist()
+        public void SavedCrewBecomesTheWhitelist()
         {
             ulong a = A + 20, b = A + 21;
             _w.Run($"friend {a} AccCrewA", $"friend {b} AccCrewB", "click Host settings", "click Access");
@@ -119,7 +119,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J11_KickNotifiesHidesThenDisconnects()
+        public void KickNotifiesHidesThenDisconnects()
         {
             ulong k = A + 30;
             _w.HostGame();
@@ -138,7 +138,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J12_RemovedClientIsToldWhy()
+        public void RemovedClientIsToldWhy()
         {
             ulong o = A + 40;
             string notice = $"chat {o} bl1|kick|{Me}|";
@@ -156,7 +156,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J13_HandshakeSentAndReadWithMods()
+        public void HandshakeSentAndReadWithMods()
         {
             AccessMod.Register();
             ulong o = A + 50, m = A + 51;
@@ -175,7 +175,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J14_StaleSessionsAndSecondLogins()
+        public void StaleSessionsAndSecondLogins()
         {
             ulong p = A + 60, q = A + 61;
             Steam.AuthSessions.Add(p); // left behind by a connection that died

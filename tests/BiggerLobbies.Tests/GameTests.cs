@@ -65,7 +65,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J7_AutosaveSavesWorldPlayersAndOnLeave()
+        public void AutosaveSavesWorldPlayersAndOnLeave()
         {
             try
             {
@@ -96,7 +96,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J16_HostPushesPotMoistureAndGrowth()
+        public void HostPushesPotMoistureAndGrowth()
         {
             _w.HostGame();
             Assert.Contains("[game] Pot 1: clients see moisture 1.00", _w.Run("water"));
@@ -113,7 +113,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J17_TakeMovesItemsAndCashOfAPlayerWhoLeft()
+        public void TakeMovesItemsAndCashOfAPlayerWhoLeft()
         {
             ulong a = Id + 10;
             _w.HostGame();
@@ -141,7 +141,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J18_GiveBackReturnsWhatWasTaken()
+        public void GiveBackReturnsWhatWasTaken()
         {
             ulong b = Id + 20;
             Departed(b, "Ben", "ogkush 5");
@@ -162,7 +162,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J19_NamesOfVerifiedPlayersAreKept()
+        public void NamesOfVerifiedPlayersAreKept()
         {
             _w.HostGame();
             _w.Join(Id + 30, "Nia");
@@ -171,7 +171,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J23_DebugDummiesSpawnLogFpsAndGo()
+        public void DebugDummiesSpawnLogFpsAndGo()
         {
             static GameObject[] Dummies() => Engine.Roots().Where(g => g.name.StartsWith("BiggerLobbies_Dummy_")).ToArray();
             try
@@ -191,7 +191,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J25_DiscordShowsTheLobbyAsToggled()
+        public void DiscordShowsTheLobbyAsToggled()
         {
             try
             {
@@ -290,6 +290,8 @@ namespace BiggerLobbies.Tests
             static int Stored(string id) => MelonPreferences.CreateCategory("BiggerLobbies").CreateEntry(id, 0).Value;
             try
             {
+                // Off, so the 1000 s below books no player save that a later test would wait on.
+                World.Pref("PlayerSaveEnabled", false);
                 AutoSave.WorldMinutes = 0;
                 AutoSave.PlayerSeconds = 5;
                 Assert.Equal((1, 10), (Stored("AutoSaveMinutes"), Stored("PlayerSaveSeconds")));
@@ -313,6 +315,7 @@ namespace BiggerLobbies.Tests
             {
                 World.Pref("AutoSaveMinutes", 5);
                 World.Pref("PlayerSaveSeconds", 30);
+                World.Pref("PlayerSaveEnabled", true);
             }
         }
     }

@@ -29,7 +29,7 @@ namespace BiggerLobbies.Tests
         private static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
 
         [Fact]
-        public void J3_LobbySizeSliderAppliesToTheOpenLobbyOnceItRests()
+        public void LobbySizeSliderAppliesToTheOpenLobbyOnceItRests()
         {
             _w.HostGame();
             JoinMany(5);
@@ -49,7 +49,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J4_LobbyScreenShowsRowsOfTwentyUpToAHundredPads()
+        public void LobbyScreenShowsRowsOfTwentyUpToAHundredPads()
         {
             World.Pref("DebugFakePlayers", 2);
             try
@@ -71,7 +71,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J5_PrivacyAppliesAtCreationAndLiveAndOpenLetsStrangersIn()
+        public void PrivacyAppliesAtCreationAndLiveAndOpenLetsStrangersIn()
         {
             _w.Run("click Host settings", "click Lobby", "click Private", "click ×");
             _w.HostGame();
@@ -83,7 +83,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J6_LoadingASaveHostsALobbyFirstOrFallsBackToSolo()
+        public void LoadingASaveHostsALobbyFirstOrFallsBackToSolo()
         {
             string log = _w.HostGame();
             Assert.Matches(@"creating a Steam lobby before loading[\s\S]*lobby \d+ created[\s\S]*lobby ready; loading as host[\s\S]*\[game\] loading", log);
@@ -109,7 +109,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J15_LateJoinResendsReadyAboveFourMembersSpacedFiveSeconds()
+        public void LateJoinResendsReadyAboveFourMembersSpacedFiveSeconds()
         {
             _w.HostGame();
             JoinMany(1);
@@ -129,7 +129,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J20_HostSettingsWindowOnTheMenusAndF6()
+        public void HostSettingsWindowOnTheMenusAndF6()
         {
             Assert.Contains("[Host settings]", _w.Run("show"));
             string show = _w.Run("click Host settings", "show");
@@ -155,7 +155,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J21_PlayersTabListsPlayersWithPingAndTestRowsNamedAfterFriends()
+        public void PlayersTabListsPlayersWithPingAndTestRowsNamedAfterFriends()
         {
             _w.HostGame();
             _w.Open("Players");
@@ -176,7 +176,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J22_FriendsPickerSortsPlayingOnlineRestAndFilters()
+        public void FriendsPickerSortsPlayingOnlineRestAndFilters()
         {
             _w.Run($"friend {Id + 11} PkqZed offline", $"friend {Id + 12} PkqMay playing",
                 $"friend {Id + 13} PkqBea online", $"friend {Id + 14} PkqAbe offline");
@@ -193,7 +193,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J24_LobbyCallsAreLoggedForDiagnosis()
+        public void LobbyCallsAreLoggedForDiagnosis()
         {
             string log = _w.Run("click Invite", "wait 0.1");
             var svc = Regex.Match(log, @"\[diag\] Svc\.CreateLobby service=(\w+) maxPlayers=4").Groups[1].Value;

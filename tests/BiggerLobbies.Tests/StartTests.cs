@@ -15,7 +15,7 @@ namespace BiggerLobbies.Tests
         };
 
         [Fact]
-        public void J1_LoadWarnsAboutBadValuesAndWritesEveryEntry()
+        public void LoadWarnsAboutBadValuesAndWritesEveryEntry()
         {
             var (output, prefs) = World.RunExample(
                 "[BiggerLobbies]\nMaxPlayers = 300\nLobbyPrivacy = \"Bogus\"\nHostPanelKey = \"Nope\"\n", "wait 1");
@@ -42,7 +42,7 @@ namespace BiggerLobbies.Tests
         }
 
         [Fact]
-        public void J2_NewLobbyHoldsTheLobbySizeAndMoreThanFourGetIn()
+        public void NewLobbyHoldsTheLobbySizeAndMoreThanFourGetIn()
         {
             string log = _w.HostGame();
             Assert.Equal(20, Steam.Current().Limit);
